@@ -12,7 +12,7 @@ namespace EBuzzSchedulerBL
     {
         public static string DecryptPassword(String sDatatoDecrypt)
         {
-            Byte[] btKey = { 0, 0, 0, 0, 0, 0, 0, 0 };
+            Byte[] btKey = { 1, 2, 3, 4, 5, 6, 7, 8 };
             Byte[] btIV = { 0, 0, 0, 0, 0, 0, 0, 0 };
 
             ICryptoTransform ctCTransformReturn ;

@@ -22,9 +22,9 @@ namespace EBuzzSchedulerBL
                     Directory.CreateDirectory(strFolderPath);
                 }
 
-                if (!strFolderPath.EndsWith("\\"))
+                if (!strFolderPath.EndsWith(Path.DirectorySeparatorChar))
                 {
-                    strFolderPath += "\\";
+                    strFolderPath += Path.DirectorySeparatorChar;
                 }
 
                 string strFullFileName = strFolderPath + "Error" + DateTime.Now.Year.ToString("0000") + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + DateTime.Now.Hour.ToString("00") + DateTime.Now.Minute.ToString("00") + ".csv";
