@@ -39,7 +39,7 @@ namespace EBuzzSchedulerBL
                     FileStream fsInfo = new FileStream(strFullInfoFileName, FileMode.Append);
                     swInfoLog = new StreamWriter(fsInfo);
                     swInfoLog.WriteLine("DateTime,Title,Message");
-                    swErrorLog.Flush();
+                    swInfoLog.Flush();
                 }
             }
             catch
