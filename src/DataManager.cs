@@ -134,7 +134,7 @@ namespace EBuzzSchedulerBL
             }
             catch (Exception ex)
             {
-                LogWriter.WriteErrorLog("DataManager.cs", "DataManager", "GetMarketEODTimmings", "No Markect EOD Schedule found");
+                LogWriter.WriteErrorLog("DataManager.cs", "DataManager", "FetchOrdersFromDatabase", ex.Message);
             }
         }
 
@@ -177,7 +177,7 @@ namespace EBuzzSchedulerBL
             }
             catch (Exception ex)
             {
-                LogWriter.WriteErrorLog("DataManager.cs", "DataManager", "GetMarketEODTimmings", "No Markect EOD Schedule found");
+                LogWriter.WriteErrorLog("DataManager.cs", "DataManager", "GetMarketEODTimmings", ex.Message);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using EBuzzSchedulerBL;
+using Microsoft.Practices.EnterpriseLibrary.Data;
 using Npgsql;
 using Xunit;
 
@@ -93,6 +94,17 @@ namespace EBuzzSchedulerBL.Tests
             Assert.Equal("", OrderIds("RecommendationOrders"));
             Assert.Equal(1, DataManager.dtMarketEODSchedule.Rows.Count);
             Assert.Equal(0, DataManager.NextIntervalPeriod);
+        }
+
+        [Fact]
+        public void ProcessOrdersLogsTheCauseWhenTheOrdersCannotBeFetched()
+        {
+            Sql("webadmin", "INSERT INTO MarketEODSchedule VALUES (1, $1, '2000-01-01 00:00')", iToday);
+            DataManager.dbOdinManager = DatabaseFactory.CreateDatabase("Host=localhost;Database=nosuch;Username=ebuzz;Password=ebuzz", true);
+            DataManager.GetMarketEODTimings();
+            DataManager.ProcessOrders();
+            Assert.Contains(",DataManager.cs,DataManager,FetchOrdersFromDatabase,3D000: database \"nosuch\" does not exist", LastLine("Error*.csv"));
+            Assert.Equal(1, DataManager.dtMarketEODSchedule.Rows.Count);
         }
 
         [Fact]
