@@ -58,7 +58,7 @@ namespace EBuzzSchedulerBL
                     {
                         string[] strArr = lstrFileData.Split('\n');
                         for (int i = 0; i < strArr.Length; i++)
-                            htConnProperties[Getvalues(strArr[i])[0]] = Getvalues(strArr[i])[1].ToString();
+                            htConnProperties[Getvalues(strArr[i])[0]] = Getvalues(strArr[i])[1];
                     }
                 }
                 WEBADMIN_CONN_STRING = htConnProperties["WEBADMIN"].ToString() + ";" + "Pooling=true;Max Pool Size=100;Min Pool Size=50";
@@ -78,8 +78,7 @@ namespace EBuzzSchedulerBL
 
         private static string[] Getvalues(string strLine)
         {
-            string[] result = strLine.Split('|');
-            return result;
+            return strLine.Split('|');
         }
 
         #region Main Method
